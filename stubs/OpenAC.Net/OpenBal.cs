@@ -40,7 +40,7 @@ namespace OpenAC.Net.Balanca
 
         public void Conectar()
         {
-            porta = new SerialPort(Device.Porta, Device.Baud) { ReadTimeout = Device.TimeOut, WriteTimeout = Device.TimeOut };
+            porta = new SerialPort(Device.Porta, Device.Baud) { ReadTimeout = Device.TimeOut };
             porta.Open();
         }
 
