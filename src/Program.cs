@@ -45,23 +45,23 @@ internal class Program
                     return 2;
                 }
 
-                using var balance = new OpenBal<SerialConfig>();
+                using var scale = new OpenBal<SerialConfig>();
                 Exception? readingError = null;
                 // The captured exception is cleared before each read and checked after LerPeso
                 // returns, so a failure reported through the event becomes an error line instead
                 // of a weight.
-                balance.AoLerPeso += (_, eventArgs) => readingError = eventArgs.Excecao;
+                scale.AoLerPeso += (_, eventArgs) => readingError = eventArgs.Excecao;
                 // Validate admits only these two names, so anything other than "Toledo" is
                 // Filizola.
-                balance.Protocolo = configuration.Protocol == "Toledo" ? ProtocoloBalanca.Toledo : ProtocoloBalanca.Filizola;
-                balance.Device.Porta = configuration.Port.ToUpperInvariant();
-                balance.Device.Baud = configuration.BaudRate;
-                balance.Device.TimeOut = configuration.ReadTimeoutMs;
-                balance.Device.ControlePorta = false;
+                scale.Protocolo = configuration.Protocol == "Toledo" ? ProtocoloBalanca.Toledo : ProtocoloBalanca.Filizola;
+                scale.Device.Porta = configuration.Port.ToUpperInvariant();
+                scale.Device.Baud = configuration.BaudRate;
+                scale.Device.TimeOut = configuration.ReadTimeoutMs;
+                scale.Device.ControlePorta = false;
                 try
                 {
-                    balance.Conectar();
-                    if (!balance.Conectado)
+                    scale.Conectar();
+                    if (!scale.Conectado)
                     {
                         throw new IOException("Balança não conectada.");
                     }
@@ -74,7 +74,7 @@ internal class Program
                         readingError = null;
                         try
                         {
-                            var weight = balance.LerPeso();
+                            var weight = scale.LerPeso();
                             if (readingError is not null)
                             {
                                 throw new IOException("Leitura inválida.", readingError);
@@ -92,7 +92,7 @@ internal class Program
                 }
                 finally
                 {
-                    if (balance.Conectado) { balance.Desconectar(); }
+                    if (scale.Conectado) { scale.Desconectar(); }
                 }
             }
             finally
